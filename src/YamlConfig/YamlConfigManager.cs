@@ -251,8 +251,8 @@ public sealed class YamlConfigManager
 
     private static void OnRequestRespawn(Game __instance)
     {
-        // Skips the first spawn; ApplyAll runs only on later respawns, as reported by the game's
-        // private m_firstSpawn field. If the field is missing, it always applies.
+        // Applies on the first spawn (entering the world) and skips later respawns, as reported by
+        // the game's private m_firstSpawn field. If the field is missing, it always applies.
         if (firstSpawnField?.GetValue(__instance) is bool and false)
         {
             return;
@@ -266,6 +266,11 @@ public sealed class YamlConfigManager
     private void Load(YamlConfigSource source)
     {
         List<string> filePaths = FindFiles(source);
+        // A default file written on the first run is loaded at once.
+        if (filePaths.Count == 0 && WriteDefaultFile(source))
+        {
+            filePaths = FindFiles(source);
+        }
         if (filePaths.Count > 0)
         {
             var files = filePaths.ToDictionary(p => p, File.ReadAllText);
@@ -284,7 +289,7 @@ public sealed class YamlConfigManager
                 source.FileData.Value = DictionaryToPairs(files);
             }
         }
-        else if (!WriteDefaultFile(source) && source.IsEnabled())
+        else if (source.IsEnabled())
         {
             log.LogWarning($"{modName}: {source.FilePattern} is enabled, but no such file was found in {string.Join(" or ", searchPaths)}.");
         }
