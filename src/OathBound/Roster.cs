@@ -73,6 +73,7 @@ public sealed class Roster(string worldName) : IDisposable
         };
         watcher.Changed += (_, _) => Reload();
         watcher.Created += (_, _) => Reload();
+        watcher.Renamed += (_, _) => Reload();
         watcher.EnableRaisingEvents = true;
     }
 

@@ -140,9 +140,9 @@ public abstract class YamlDocument
       foreach (var (inLevel, levelConfig) in inConfig)
       {
         // Existing entries win, so inConfig only fills levels and enum keys that are not yet set.
-        // A missing level is stored as the same object as in inConfig, not as a copy.
+        // A missing level is stored as a copy, so a later merge never writes into inConfig.
         if (!newConfig.ContainsKey(inLevel))
-          newConfig[inLevel] = levelConfig;
+          newConfig[inLevel] = levelConfig.ToDictionary(k => k.Key, k => k.Value);
         else
           foreach (var (inT, inChance) in levelConfig)
             if (!newConfig[inLevel].ContainsKey(inT))
@@ -338,7 +338,7 @@ public abstract class YamlDocument
     // The struct is boxed once so that FieldInfo.SetValue changes this copy. Setting fields on
     // output directly would change a temporary box.
     object unboxedOutput = output;
-    var foundKeys = new HashSet<string>();
+    var foundKeys = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
     var modDict = castDictToStringDict(input);
     foreach (var field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Instance))
     {
@@ -351,8 +351,8 @@ public abstract class YamlDocument
           configErrors.Add(path + "." + field.Name + " is not " + field.FieldType.Name);
       }
     }
-    // foundKeys holds field names in their declared casing, while modDict keys keep the file's
-    // casing. So this check is case-sensitive, unlike the lookup above.
+    // foundKeys ignores case like the lookup above, so a field named in another casing is not
+    // reported.
     foreach (var key in modDict.Keys)
       if (!foundKeys.Contains(key))
       {
