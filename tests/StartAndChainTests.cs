@@ -9,8 +9,8 @@ namespace OathBound.Tests;
 
 public class StartAndChainTests : PluginTest
 {
-    private const string TwoStages = "Eikthyr:\n  key: defeated_eikthyr\n  boss: Eikthyr\nBonemass:\n  key: defeated_bonemass\n  boss: Bonemass\n";
-    private static readonly string Default = File.ReadAllText(Harness.ChainFile);
+    internal const string TwoStages = "Eikthyr:\n  key: defeated_eikthyr\n  boss: Eikthyr\nBonemass:\n  key: defeated_bonemass\n  boss: Bonemass\n";
+    internal static readonly string Default = File.ReadAllText(Harness.ChainFile);
 
     /// <summary>Extra files go, and the default file is written again, until the seven stages are back.</summary>
     public static void RestoreChain(string player)
