@@ -58,7 +58,7 @@ public sealed class Host
             {
                 Handle(line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries), line.Trim());
             }
-            catch (Exception e) when (e is IndexOutOfRangeException or FormatException or KeyNotFoundException or NullReferenceException)
+            catch (Exception e)
             {
                 Console.WriteLine($"Cannot do '{line}' ({e.Message}). {Lines}");
             }
@@ -106,7 +106,7 @@ public sealed class Host
                 Vector3 at = Position(summon, 3);
                 if (new OfferingBowl { m_bossPrefab = summon[1] }.SpawnBoss(at))
                 {
-                    Character boss = new() { m_name = summon[1], m_defeatSetGlobalKey = summon[2] };
+                    Character boss = new() { m_defeatSetGlobalKey = summon[2] };
                     boss.transform.position = at;
                     bosses[summon[1]] = boss;
                     Console.WriteLine($"{summon[1]} spawned.");

@@ -13,11 +13,11 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public sealed class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
+
+        public string Name { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -74,10 +74,11 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
     }
 
-    public sealed class ConfigDescription(string description, object? acceptableValues = null, params object[] tags)
+    public sealed class ConfigDescription
     {
-        public string Description { get; } = description;
-        public object[] Tags { get; } = tags;
+        public ConfigDescription(string description, object? acceptableValues = null, params object[] tags) => Tags = tags;
+
+        public object[] Tags { get; }
     }
 
     public abstract class ConfigEntryBase(string key, ConfigDescription description)

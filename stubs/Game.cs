@@ -103,7 +103,6 @@ public class HitData
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     /// <summary>A boss's defeat key, set as a world key when it dies.</summary>
     public string m_defeatSetGlobalKey = "";
 
@@ -159,14 +158,13 @@ public class Game : MonoBehaviour
     public void RequestRespawn(float delay) { }
 
     /// <summary>The requested spawn happens: the local player appears.</summary>
-    public Player SpawnPlayer(long id, string name, Vector3 position)
+    public void SpawnPlayer(long id, string name, Vector3 position)
     {
         m_firstSpawn = false;
         Player player = new() { m_playerID = id, m_playerName = name };
         player.transform.position = position;
         Player.m_localPlayer = player;
         player.OnSpawned();
-        return player;
     }
 }
 

@@ -5,16 +5,17 @@ using System;
 
 namespace ServerSync;
 
-public sealed class ConfigSync(string name)
+public sealed class ConfigSync
 {
-    public string Name { get; } = name;
+    public ConfigSync(string name) { }
+
     public bool IsSourceOfTruth => ZNet.instance == null || ZNet.instance.IsServer();
     public bool IsLocked { get; set; }
 }
 
-public sealed class CustomSyncedValue<T>(ConfigSync configSync, string identifier, T value)
+public sealed class CustomSyncedValue<T>(ConfigSync configSync, T value)
 {
-    public string Identifier { get; } = identifier;
+    public CustomSyncedValue(ConfigSync configSync, string identifier, T value) : this(configSync, value) { }
 
     private T current = value;
 

@@ -8,7 +8,6 @@ namespace UnityEngine;
 
 public struct Vector2
 {
-    public float x, y;
     public static Vector2 zero => default;
 }
 
@@ -34,7 +33,7 @@ public class Texture2D
     public static Texture2D blackTexture { get; } = new();
 }
 
-public enum CursorLockMode { None, Locked }
+public enum CursorLockMode { None }
 
 public static class Cursor
 {
@@ -119,7 +118,7 @@ public static class GUILayout
 
 public enum EventType { KeyDown, KeyUp }
 
-public enum KeyCode { None, Tab }
+public enum KeyCode { Tab }
 
 public class Event
 {

@@ -22,13 +22,13 @@ public class EditorTests : PluginTest
         Harness.Run("host e1 1 Host");
         try
         {
-            Assert.Single(Regex.Matches(Harness.Run(Edit(StartAndChainTests.TwoStages)), Valid));
-            Assert.Equal(StartAndChainTests.TwoStages, File.ReadAllText(Harness.ChainFile));
+            Assert.Single(Regex.Matches(Harness.Run(Edit(Harness.TwoStages)), Valid));
+            Assert.Equal(Harness.TwoStages, File.ReadAllText(Harness.ChainFile));
             Assert.Contains("[Host sees] Bonemass is locked: Host must first defeat Eikthyr.", Harness.Run("summon Bonemass defeated_bonemass"));
         }
         finally
         {
-            StartAndChainTests.RestoreChain("Host");
+            Harness.RestoreChain("Host");
         }
     }
 
@@ -38,7 +38,7 @@ public class EditorTests : PluginTest
         string output = Harness.Run("host e2 1 Host", Edit("Eikthyr:\n  boss: Eikthyr\n"), Edit("Eikthyr: ["));
         Assert.Contains("There are errors in OathBound.Chain.yml:\nEikthyr needs both key: and boss:\n", output);
         Assert.Contains("The syntax of OathBound.Chain.yml is invalid:\n", output);
-        Assert.Equal(StartAndChainTests.Default, File.ReadAllText(Harness.ChainFile));
+        Assert.Equal(Harness.Default, File.ReadAllText(Harness.ChainFile));
         Assert.Equal(7, Chain.Stages.Count);
         Harness.Run(Edit("", "Discard and Close"));
     }
@@ -49,15 +49,15 @@ public class EditorTests : PluginTest
         Harness.Run("host e3 1 Host");
         try
         {
-            Harness.Run(Edit(StartAndChainTests.TwoStages, "Apply without Saving"));
+            Harness.Run(Edit(Harness.TwoStages, "Apply without Saving"));
             Assert.Equal(2, Chain.Stages.Count);
-            Assert.Equal(StartAndChainTests.Default, File.ReadAllText(Harness.ChainFile));
+            Assert.Equal(Harness.Default, File.ReadAllText(Harness.ChainFile));
             Harness.Run(Edit("Only:\n  key: k\n  boss: O\n", "Discard and Close"));
             Assert.Equal(2, Chain.Stages.Count);
         }
         finally
         {
-            StartAndChainTests.RestoreChain("Host");
+            Harness.RestoreChain("Host");
         }
     }
 
@@ -68,7 +68,7 @@ public class EditorTests : PluginTest
         OathBound.ConfigSync.IsLocked = true;
         try
         {
-            Assert.Equal(2, Regex.Matches(Harness.Run(Edit(StartAndChainTests.TwoStages)), Valid).Count);
+            Assert.Equal(2, Regex.Matches(Harness.Run(Edit(Harness.TwoStages)), Valid).Count);
         }
         finally
         {

@@ -18,11 +18,16 @@ public static class Harness
     public static readonly string StartOutput;
     private static readonly Host host;
 
+    public const string TwoStages = "Eikthyr:\n  key: defeated_eikthyr\n  boss: Eikthyr\nBonemass:\n  key: defeated_bonemass\n  boss: Bonemass\n";
+    /// <summary>The default chain file, as the first run wrote it.</summary>
+    public static readonly string Default;
+
     static Harness()
     {
         Console.SetOut(output);
         host = Host.Start(ConfigPath);
         StartOutput = Output(0);
+        Default = File.ReadAllText(ChainFile);
     }
 
     public static int Mark => Output(0).Length;
@@ -68,6 +73,16 @@ public static class Harness
             Thread.Sleep(50);
         }
         throw new TimeoutException($"'{expected}' never came.");
+    }
+
+    /// <summary>Extra files go, and the default file is written again, until the seven stages are back.</summary>
+    public static void RestoreChain(string player)
+    {
+        foreach (string extra in Directory.GetFiles(ConfigPath, "OathBound.Chain.*.yml"))
+        {
+            File.Delete(extra);
+        }
+        Until(Write(ChainFile, Default), $"  Fader: waiting for {player}\nPlayers", "console oathbound status");
     }
 
     public static string Roster(string world) => File.ReadAllText(Path.Combine(ConfigPath, "OathBound", world + ".yml"));

@@ -9,23 +9,10 @@ namespace OathBound.Tests;
 
 public class StartAndChainTests : PluginTest
 {
-    internal const string TwoStages = "Eikthyr:\n  key: defeated_eikthyr\n  boss: Eikthyr\nBonemass:\n  key: defeated_bonemass\n  boss: Bonemass\n";
-    internal static readonly string Default = File.ReadAllText(Harness.ChainFile);
-
-    /// <summary>Extra files go, and the default file is written again, until the seven stages are back.</summary>
-    public static void RestoreChain(string player)
-    {
-        foreach (string extra in Directory.GetFiles(Harness.ConfigPath, "OathBound.Chain.*.yml"))
-        {
-            File.Delete(extra);
-        }
-        Harness.Until(Harness.Write(Harness.ChainFile, Default), $"  Fader: waiting for {player}\nPlayers", "console oathbound status");
-    }
-
     private static (YamlConfigManager, YamlConfigSource) Manager(string pattern, System.Action apply)
     {
         string folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(folder, pattern.Replace("*", "")), TwoStages);
+        File.WriteAllText(Path.Combine(folder, pattern.Replace("*", "")), Harness.TwoStages);
         YamlConfigManager manager = new("Test", new ManualLogSource("Test"), [folder], null);
         YamlConfigSource source = manager.Register(new YamlConfigSource(pattern, pattern, () => new ChainDocument(), _ => apply()));
         manager.PatchValheimHooks(new Harmony("tests"));
@@ -54,7 +41,7 @@ public class StartAndChainTests : PluginTest
         }
         finally
         {
-            RestoreChain("s2");
+            Harness.RestoreChain("s2");
         }
     }
 
@@ -64,7 +51,7 @@ public class StartAndChainTests : PluginTest
         Harness.Run("host s3 1 Host");
         try
         {
-            Harness.Until(Harness.Write(Harness.ChainFile, TwoStages), "  Eikthyr: open\n  Bonemass: waiting for Host\nPlayers", "console oathbound status");
+            Harness.Until(Harness.Write(Harness.ChainFile, Harness.TwoStages), "  Eikthyr: open\n  Bonemass: waiting for Host\nPlayers", "console oathbound status");
             Assert.Contains("[Host sees] Bonemass is locked: Host must first defeat Eikthyr.", Harness.Run("summon Bonemass defeated_bonemass"));
 
             Harness.Until(Harness.Write(Harness.ChainFile, "Eikthyr: [\n"), "OathBound.Chain.yml is not valid YAML");
@@ -74,7 +61,7 @@ public class StartAndChainTests : PluginTest
         }
         finally
         {
-            RestoreChain("Host");
+            Harness.RestoreChain("Host");
         }
     }
 
@@ -110,12 +97,12 @@ public class StartAndChainTests : PluginTest
     {
         YamlConfigSource source = Chain.Source!;
         List<string> shared = source.FileData!.Value;
-        Assert.Equal([Harness.ChainFile, Default], shared);
+        Assert.Equal([Harness.ChainFile, Harness.Default], shared);
 
         ZNet.instance = new ZNet(); // a client connected to a server
         try
         {
-            source.FileData.Value = [Harness.ChainFile, TwoStages];
+            source.FileData.Value = [Harness.ChainFile, Harness.TwoStages];
             Assert.Equal(["Eikthyr", "Bonemass"], Chain.Stages.ConvertAll(s => s.Name));
 
             int from = Harness.Mark;
@@ -123,7 +110,7 @@ public class StartAndChainTests : PluginTest
             Assert.Contains("keeping the previous configuration. Contents follow", Harness.Output(from));
             Assert.Contains("Broken: [", Harness.Output(from));
             Assert.Equal(2, Chain.Stages.Count);
-            Assert.Equal(Default, File.ReadAllText(Harness.ChainFile));
+            Assert.Equal(Harness.Default, File.ReadAllText(Harness.ChainFile));
         }
         finally
         {
