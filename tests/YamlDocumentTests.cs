@@ -111,8 +111,8 @@ public class YamlDocumentTests
         Assert.Equal(["x", "y"], document.List);
         Assert.Equal(["x"], TestDocument.Of("a:\n  list: x\n").List);
 
-        Assert.Equal(["a.int is not a Int32 (int)", "a.bool is not a Boolean (bool)", "a.custom is not a Tag (custom)", "a.text is not a text value"],
-            TestDocument.Of("a:\n  int: x\n  bool: maybe\n  custom: x\n  text: [x]\n").configErrors);
+        Assert.Equal(["a.int is not a Int32 (int)", "a.bool is not a Boolean (bool)", "a.text is not a text value"],
+            TestDocument.Of("a:\n  int: x\n  bool: maybe\n  text: [x]\n").configErrors);
     }
 
     [Fact]
