@@ -667,7 +667,7 @@ public abstract class YamlDocument
       // Counts only enum values still missing from result, so "other" is split evenly among them.
       // Example: 5 non-zero values, 2 named explicitly, other: [60] gives each of the remaining 3
       // a chance of [20].
-      var undefined = allEnumValues.Count - result.Count;
+      var undefined = allEnumValues.Count(v => !result.ContainsKey(v));
       // When every value is already named, undefined is 0 and the loop below adds nothing, so no
       // division by zero happens. A "default" other (null) is copied as null to each missing
       // value.
