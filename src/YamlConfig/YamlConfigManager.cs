@@ -198,7 +198,7 @@ public sealed class YamlConfigManager
         return parsed;
     }
 
-    public void PatchValheimHooks(Harmony harmony, int applyPriority = 400)
+    public void PatchValheimHooks(Harmony harmony, int applyPriority = Priority.Normal)
     {
         // Every manager joins the static list, but the patches are installed only once, and their
         // handlers serve all managers.
@@ -465,7 +465,7 @@ public sealed class YamlConfigManager
                 }
                 if (saveToDisk)
                 {
-                    WriteBack(files.ToDictionary(kv => kv.Key, kv => kv.Value));
+                    WriteBack(files);
                 }
             }
         }
