@@ -337,7 +337,7 @@ public abstract class YamlDocument
       return false;
     // The struct is boxed once so that FieldInfo.SetValue changes this copy. Setting fields on
     // output directly would change a temporary box.
-    object unboxedOutput = output;
+    object boxedOutput = output;
     var foundKeys = new HashSet<string>(StringComparer.CurrentCultureIgnoreCase);
     var modDict = castDictToStringDict(input);
     foreach (var field in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Instance))
@@ -346,7 +346,7 @@ public abstract class YamlDocument
       {
         foundKeys.Add(field.Name);
         if (value is string valueStr && parseScalar(field.FieldType, valueStr, out var fieldValue))
-          field.SetValue(unboxedOutput, fieldValue);
+          field.SetValue(boxedOutput, fieldValue);
         else
           configErrors.Add(path + "." + field.Name + " is not " + field.FieldType.Name);
       }
@@ -359,7 +359,7 @@ public abstract class YamlDocument
         configErrors.Add(path + " contains invalid key '" + key
           + "'. Allowed keys are " + string.Join(", ", typeof(T).GetFields().Select(f => f.Name)) + ".");
       }
-    output = (T)unboxedOutput;
+    output = (T)boxedOutput;
     return true;
   }
 
@@ -614,8 +614,8 @@ public abstract class YamlDocument
           }
         else
         {
-          Dictionary<T, float[]> chances; // parsed from dict, repeated on all levels
-          chances = ParseEnumChances(sect.Path + "." + key, dict, allEnumValues);
+          // parsed from dict, repeated on all levels
+          Dictionary<T, float[]> chances = ParseEnumChances(sect.Path + "." + key, dict, allEnumValues);
           for (int i = 0; i < LevelCount; i++)
             target[i] = chances;
         }
@@ -712,9 +712,9 @@ public abstract class YamlDocument
     public IEnumerable<string> KeysWithPrefix(string prefix) => dict.Keys.Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
     public void Dispose() {
       // These are the keys never passed to Get, which are reported as unknown.
-      var keysRead = dict.Keys.Where(key => !knownKeys.Contains(key)).ToArray();
-      if (keysRead.Length > 0)
-        document.configWarnings.Add(Path + " contains unknown keys " + string.Join(", ", keysRead));
+      var unknownKeys = dict.Keys.Where(key => !knownKeys.Contains(key)).ToArray();
+      if (unknownKeys.Length > 0)
+        document.configWarnings.Add(Path + " contains unknown keys " + string.Join(", ", unknownKeys));
     }
   }
 }
