@@ -60,7 +60,7 @@ namespace YamlConfig
             GUILayout.BeginVertical();
             foreach (YamlConfigSource source in manager.Sources)
             {
-                if (source.Files.Count > 0 && GUILayout.Button(source.EditButtonName(), new GUILayoutOption[] { GUILayout.ExpandWidth(true) }))
+                if (source.Files.Count > 0 && GUILayout.Button(source.EditButtonName(), GUILayout.ExpandWidth(true)))
                 {
                     Open(source);
                 }
@@ -90,7 +90,7 @@ namespace YamlConfig
             // Called every GUI pass as well, so the cursor stays unlocked even if the game relocks
             // it between frames.
             Update();
-            GUILayout.Window(WindowId, new Rect(10f, 10f, (float)(Screen.width - 20), (float)(Screen.height - 20)), Draw, windowTitle, Array.Empty<GUILayoutOption>());
+            GUILayout.Window(WindowId, new Rect(10f, 10f, Screen.width - 20, Screen.height - 20), Draw, windowTitle);
         }
 
         private void Draw(int _)
@@ -103,7 +103,7 @@ namespace YamlConfig
             // Black full-screen box behind the controls so the game scene does not show through
             // the text.
             GUI.Box(
-                new Rect(0f, 0f, (float)Screen.width, (float)Screen.height),
+                new Rect(0f, 0f, Screen.width, Screen.height),
                 Texture2D.blackTexture
             );
 
@@ -174,7 +174,7 @@ namespace YamlConfig
                 if (input.Count > 1)
                 {
                     GUILayout.BeginVertical(GUI.skin.box);
-                    if (GUILayout.Button(Path.GetFileName(path), new GUIStyle(GUI.skin.label) { alignment = TextAnchor.UpperCenter, wordWrap = true, stretchWidth = true, fontSize = 15 }, new GUILayoutOption[] { GUILayout.ExpandWidth(true) }))
+                    if (GUILayout.Button(Path.GetFileName(path), new GUIStyle(GUI.skin.label) { alignment = TextAnchor.UpperCenter, wordWrap = true, stretchWidth = true, fontSize = 15 }, GUILayout.ExpandWidth(true)))
                     {
                         collapsed[path] = !collapsed[path];
                     }
@@ -186,11 +186,11 @@ namespace YamlConfig
 
                 if (!collapsed[path])
                 {
-                    scroll[path] = GUILayout.BeginScrollView(scroll[path], new GUILayoutOption[] { GUILayout.ExpandHeight(true) });
+                    scroll[path] = GUILayout.BeginScrollView(scroll[path], GUILayout.ExpandHeight(true));
                     // The name set here is what the Tab handling compares against the focused
                     // control.
                     GUI.SetNextControlName(fieldName);
-                    input[path] = GUILayout.TextArea(input[path], new GUILayoutOption[] { GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true) });
+                    input[path] = GUILayout.TextArea(input[path], GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
                     GUILayout.EndScrollView();
                 }
 
@@ -225,20 +225,20 @@ namespace YamlConfig
             }
 
             GUILayout.BeginVertical(GUI.skin.box);
-            errorScroll = GUILayout.BeginScrollView(errorScroll, new GUILayoutOption[] { GUILayout.Height(100f) });
+            errorScroll = GUILayout.BeginScrollView(errorScroll, GUILayout.Height(100f));
             if (errorText != "")
             {
                 GUIStyle style = new GUIStyle(GUI.skin.label);
                 style.normal.textColor = new Color(0.9f, 0.2f, 0.2f);
-                GUILayout.Label(errorText, style, Array.Empty<GUILayoutOption>());
+                GUILayout.Label(errorText, style);
             }
             else
             {
-                GUILayout.Label(Translate("Configuration syntax is valid."), Array.Empty<GUILayoutOption>());
+                GUILayout.Label(Translate("Configuration syntax is valid."));
             }
             if (warningText != "")
             {
-                GUILayout.Label(warningText, Array.Empty<GUILayoutOption>());
+                GUILayout.Label(warningText);
             }
             GUILayout.EndScrollView();
             GUILayout.EndVertical();
