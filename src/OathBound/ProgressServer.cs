@@ -167,7 +167,7 @@ public static class ProgressServer
 
         Roster roster = EnsureRoster();
         HashSet<string> attacked = new(
-            attackers.Split(new[] { '\n' }).Where(n => n.Length > 0), StringComparer.Ordinal);
+            attackers.Split('\n').Where(n => n.Length > 0), StringComparer.Ordinal);
 
         float radius = OathBoundConfiguration.CreditRadius.Value;
         bool everyone = OathBoundConfiguration.CreditEveryoneOnline.Value;
@@ -283,7 +283,7 @@ public static class ProgressServer
             return;
         }
 
-        string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string action = words.Length > 0 ? words[0].ToLowerInvariant() : "status";
 
         if (action == "status")
